@@ -238,7 +238,7 @@ namespace SprayFactory
 			{
 				int oldRecipe = state.RecipeId;
 				action(state);
-				if (oldRecipe != state.RecipeId) FactoryRuntime.UpdateSign(owner.factory, entity, LDB.recipes.Select(state.RecipeId));
+				if (oldRecipe != state.RecipeId) FactoryRuntime.UpdateSign(owner.factory, entity, LDB.recipes.Select(state.RecipeId), false);
 			}
 		}
 

@@ -46,7 +46,7 @@ namespace SprayFactory
             FactoryWindow.Hide();
             LDBTool.PreAddDataAction -= Prototypes.Register;
             LDBTool.PostAddDataAction -= Prototypes.Finish;
-            harmony?.UnpatchSelf();
+            harmony?.UnpatchAll(Guid);
         }
 
         void LateUpdate()
