@@ -29,10 +29,12 @@ namespace Example
             LDB.Load();
         }
 
-        // A new game on one planet, with the conveyor belt's tech researched.
+        // A new game on one planet, with the conveyor belt's tech researched; the save mod tells the
+        // plug-in that this game has no data of its own.
         public static PlanetFactory NewGame(int pilerLevel)
         {
             GameMain.NewGame();
+            Plugin.IntoOtherSave();
             GameMain.history.UnlockTech(BeltTech);
             GameMain.history.stationPilerLevel = pilerLevel;
             return GameMain.localPlanet.factory;
