@@ -13,6 +13,7 @@ namespace Example
         public PlanetFactory Factory;
         public int Entity, Coater, InputBelt, OutputBelt, Network;
         public CargoTraffic Traffic => Factory.cargoTraffic;
+        public FactoryState State => FactoryStore.Get(Factory.planetId, Entity);
     }
 
     public static class Host

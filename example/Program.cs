@@ -32,9 +32,8 @@ namespace Example
             new ProductionExtraInfoCalculator { productionStatistics = GameMain.statistics.production }.CalculateFactory(GameMain.data, factory);
             for (int i = 0; i < sites.Length; i++)
             {
-                var state = FactoryStore.Get(factory.planetId, sites[i].Entity);
                 string Items(IEnumerable<int> ids, Func<int, string> value) => string.Join(", ", ids.Distinct().Select(id => $"{id} x {value(id)}"));
-                Console.WriteLine($"Factory {sites[i].Entity}, recipe {recipes[i].ID}, after 3600 ticks: status {state.Status}, " +
+                Console.WriteLine($"Factory {sites[i].Entity}, recipe {recipes[i].ID}, after 3600 ticks: status {sites[i].State.Status}, " +
                     $"power {factory.powerSystem.consumerPool[factory.entityPool[sites[i].Entity].powerConId].requiredEnergy * 60 / 1000} kW");
                 Console.WriteLine($"  took from the lower belt (stacks of {GameMain.history.stationPilerLevel}): {Items(taken[i].Keys, id => taken[i][id].ToString())}");
                 Console.WriteLine($"  statistics: made {Items(recipes[i].Results, id => stat.productRegister[id].ToString())}; " +

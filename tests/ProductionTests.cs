@@ -9,14 +9,13 @@ namespace SprayFactory.Tests
     public class ProductionTests
     {
         static readonly Vector3 Pos = new Vector3(10f, 200f, 0f);
-        static FactoryState State(Site site) => FactoryStore.Get(site.Factory.planetId, site.Entity);
         static ref PowerConsumerComponent Consumer(Site site) => ref site.Factory.powerSystem.consumerPool[site.Factory.entityPool[site.Entity].powerConId];
 
         // Ticks the game, feeding the recipe's materials (with points) and taking what reaches the lower belt.
         static List<(int item, int stack, int inc)> Run(Site site, int ticks, int inc = 0, bool take = true)
         {
             var taken = new List<(int, int, int)>();
-            var recipe = LDB.recipes.Select(State(site).RecipeId);
+            var recipe = LDB.recipes.Select(site.State.RecipeId);
             for (int t = 0; t < ticks; t++)
             {
                 if (recipe != null) Host.Feed(site, recipe.Items[t % recipe.Items.Length], 1, inc);
@@ -39,7 +38,7 @@ namespace SprayFactory.Tests
             Assert.Equal(1, stat.productRegister[1201]);
             Assert.Equal(new[] { (1201, 2, 0), (1201, 2, 0) }, Run(site, 180));
             Assert.Equal((4, 4), (stat.productRegister[1201], stat.consumeRegister[1101]));
-            Assert.Equal("生产中", State(site).Status);
+            Assert.Equal("生产中", site.State.Status);
             Assert.Equal(5000, Consumer(site).requiredEnergy);
             Assert.Equal(41u + 100u + 45u * 1000u, factory.entityAnimPool[site.Entity].state);
         }
@@ -54,20 +53,20 @@ namespace SprayFactory.Tests
             var path = site.Traffic.GetCargoPath(belt.segPathId);
             Host.Feed(site, 1201);
             Run(site, 1);
-            Assert.Empty(State(site).Input.Where(x => x.Value.Count > 0));
+            Assert.Empty(site.State.Input.Where(x => x.Value.Count > 0));
             Assert.Equal(1201, path.TryPickItem(belt.segIndex, 1, 0, out _, out _));
             Host.Feed(site, 1101, 5, 10);
             site.Traffic.SpraycoaterGameTick();
             var left = site.Traffic.container.cargoPool[path.GetCargoIdAtIndex(belt.segIndex, 1)];
             Assert.Equal((1101, 3, 6), (left.item, (int)left.stack, (int)left.inc));
-            var state = State(site);
+            var state = site.State;
             Assert.Equal((2, 4), (state.Input[1101].Count + state.Pending[1101].Count, state.Input[1101].Inc + state.Pending[1101].Inc));
 
             var refinery = Host.Build(Pos, 16);
             Assert.Equal(new[] { 1114, 1120, 1114 }, Run(refinery, 123).Select(x => x.item));
             var blocked = Host.Build(Pos, 5);
             Run(blocked, 240, take: false);
-            Assert.Equal(3, State(blocked).Output[1201].Count);
+            Assert.Equal(3, blocked.State.Output[1201].Count);
         }
 
         [Fact]
@@ -78,31 +77,31 @@ namespace SprayFactory.Tests
             var none = Host.Build(Pos, 0);
             var site = Host.Build(Pos, 5);
             var locked = Host.Build(Pos, 5);
-            State(locked).ChangeRecipe(109);
+            locked.State.ChangeRecipe(109);
             Run(none, 1);
             Run(locked, 1);
             site.Traffic.SpraycoaterGameTick();
             ref var sign = ref factory.entitySignPool[site.Entity];
-            Assert.Equal(("未选择配方", 4u, 1u), (State(none).Status, factory.entitySignPool[none.Entity].signType, factory.entityAnimPool[none.Entity].state));
-            Assert.Equal("配方尚未解锁", State(locked).Status);
-            Assert.Equal(("缺少原料", 6u, 5u, 2u, 167L), (State(site).Status, sign.signType, sign.iconId0, sign.iconType, Consumer(site).requiredEnergy));
+            Assert.Equal(("未选择配方", 4u, 1u), (none.State.Status, factory.entitySignPool[none.Entity].signType, factory.entityAnimPool[none.Entity].state));
+            Assert.Equal("配方尚未解锁", locked.State.Status);
+            Assert.Equal(("缺少原料", 6u, 5u, 2u, 167L), (site.State.Status, sign.signType, sign.iconId0, sign.iconType, Consumer(site).requiredEnergy));
             Assert.Equal(41u, factory.entityAnimPool[site.Entity].state);
             Run(site, 10);
-            Assert.Equal(("生产中", 0u, 10), (State(site).Status, sign.signType, State(site).Progress));
+            Assert.Equal(("生产中", 0u, 10), (site.State.Status, sign.signType, site.State.Progress));
             var network = factory.powerSystem.netPool[site.Network];
             network.consumerRatio = 0;
             Run(site, 10);
-            Assert.Equal(("未供电", 2u, 10), (State(site).Status, sign.signType, State(site).Progress));
+            Assert.Equal(("未供电", 2u, 10), (site.State.Status, sign.signType, site.State.Progress));
             network.consumerRatio = .4;
             Run(site, 10);
-            Assert.Equal(("供电不足", 3u, 14), (State(site).Status, sign.signType, State(site).Progress));
+            Assert.Equal(("供电不足", 3u, 14), (site.State.Status, sign.signType, site.State.Progress));
             Consumer(site).networkId = 0;
             Run(site, 1);
             Assert.Equal(1u, sign.signType);
 
             var full = Host.Build(Pos, 5);
             Run(full, 12200, take: false);
-            Assert.Equal(("产物缓存已满", 200), (State(full).Status, State(full).Output[1201].Count));
+            Assert.Equal(("产物缓存已满", 200), (full.State.Status, full.State.Output[1201].Count));
         }
 
         [Fact]
@@ -140,7 +139,7 @@ namespace SprayFactory.Tests
             var site = Host.Build(Pos, 5);
             var locked = Host.Build(Pos, 5);
             Run(locked, 30);
-            State(locked).ChangeRecipe(109);
+            locked.State.ChangeRecipe(109);
             Run(site, 30, 4);
             new ProductionExtraInfoCalculator { productionStatistics = GameMain.statistics.production }.CalculateFactory(GameMain.data, factory);
             Assert.Equal((60f, 75f), (stat.refConsumeSpeeds[1101], stat.refProductSpeeds[1201]));

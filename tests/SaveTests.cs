@@ -9,7 +9,6 @@ namespace SprayFactory.Tests
     public class SaveTests
     {
         static readonly Vector3 Pos = new Vector3(10f, 200f, 0f);
-        static FactoryState State(Site site) => FactoryStore.Get(site.Factory.planetId, site.Entity);
         static (int, int) Package(int item) => (GameMain.mainPlayer.package.grids.Where(g => g.itemId == item).Sum(g => g.count),
             GameMain.mainPlayer.package.grids.Where(g => g.itemId == item).Sum(g => g.inc));
 
@@ -33,12 +32,12 @@ namespace SprayFactory.Tests
             Host.NewGame(2);
             var site = Host.Build(Pos, 5, new[] { 1 << 20, 1, 5, 1 });
             Run(site, 45, inc: 2);
-            var saved = Snapshot(State(site));
+            var saved = Snapshot(site.State);
             var data = Host.Save();
             Host.Plugin.IntoOtherSave();
             Assert.False(FactoryStore.TryGet(site.Factory.planetId, site.Entity, out _));
             Host.Load(data);
-            Assert.Equal(saved, Snapshot(State(site)));
+            Assert.Equal(saved, Snapshot(site.State));
             Run(site, 35, inc: 2);
             Assert.Equal(1201, Host.Take(site, out var stack, out _));
             Assert.Equal(2, stack);
@@ -107,10 +106,10 @@ namespace SprayFactory.Tests
             Run(site, 70, inc: 2);
             traffic.TakeBackItems_Spraycoater(GameMain.mainPlayer, site.Coater);
             Assert.Equal(((3, 6), (1, 0)), (Package(1101), Package(1201)));
-            Assert.Equal(("", 0, 0), (Items(State(site)), State(site).Progress, State(site).Duration));
+            Assert.Equal(("", 0, 0), (Items(site.State), site.State.Progress, site.State.Duration));
             Run(site, 70);
             traffic.ClearItems_Spraycoater(site.Coater);
-            Assert.Equal(("", 0, 0), (Items(State(site)), State(site).Progress, State(site).Duration));
+            Assert.Equal(("", 0, 0), (Items(site.State), site.State.Progress, site.State.Duration));
             Run(site, 70);
             traffic.RemoveSpraycoaterComponent(site.Coater);
             Assert.Equal(((6, 6), (2, 0)), (Package(1101), Package(1201)));
