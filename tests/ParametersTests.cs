@@ -44,8 +44,7 @@ namespace SprayFactory.Tests
             var site = Host.Build(Pos, 5);
             var p = new BuildingParameters { itemId = Prototypes.ItemId, recipeId = 16, mode0 = 1 };
             Assert.True(p.CanPasteToFactoryObject(site.Entity, factory) && p.PasteToFactoryObject(site.Entity, factory));
-            var state = FactoryStore.Get(factory.planetId, site.Entity);
-            Assert.Equal((16, true), (state.RecipeId, state.ForceAccMode));
+            Assert.Equal((16, true), (site.State.RecipeId, site.State.ForceAccMode));
             var sign = factory.entitySignPool[site.Entity];
             Assert.Equal((16u, 2u), (sign.iconId0, sign.iconType));
             int ghost = Ghost(factory, 5);
@@ -59,9 +58,9 @@ namespace SprayFactory.Tests
         public void BuildFromGhost()
         {
             Host.Start(); var factory = Host.NewGame(1);
-            var state = FactoryStore.Get(factory.planetId, Host.Build(Pos, 5, Params(16, 1)).Entity);
+            var state = Host.Build(Pos, 5, Params(16, 1)).State;
             Assert.Equal((16, true), (state.RecipeId, state.ForceAccMode));
-            state = FactoryStore.Get(factory.planetId, Host.Build(Pos, 5).Entity);
+            state = Host.Build(Pos, 5).State;
             Assert.Equal((5, false), (state.RecipeId, state.ForceAccMode));
         }
 
@@ -92,10 +91,10 @@ namespace SprayFactory.Tests
             var other = new BuildingParameters { itemId = 2313 };
             Assert.False(ours.CanPasteToFactoryObject(coater.Entity, factory) || ours.PasteToFactoryObject(coater.Entity, factory));
             Assert.False(other.CanPasteToFactoryObject(site.Entity, factory) || other.PasteToFactoryObject(site.Entity, factory));
-            Assert.Equal((5, 5, null), (FactoryStore.Get(factory.planetId, site.Entity).RecipeId, factory.prebuildPool[-ghost].recipeId, factory.prebuildPool[-ghost].parameters));
+            Assert.Equal((5, 5, null), (site.State.RecipeId, factory.prebuildPool[-ghost].recipeId, factory.prebuildPool[-ghost].parameters));
 
             var built = Host.Build(Pos, 109, Params(109, 1));
-            Assert.Equal(0u, factory.entitySignPool[built.Entity].iconId0);
+            Assert.Equal((0, false), (built.State.RecipeId, built.State.ForceAccMode));
         }
     }
 }
