@@ -16,7 +16,6 @@ namespace SprayFactory.Tests
         {
             Host.Start();
             Host.NewGame(piler);
-            Host.Plugin.IntoOtherSave();
             return Host.Build(Pos, recipe);
         }
 
@@ -38,7 +37,6 @@ namespace SprayFactory.Tests
             for (int i = 0; i < ticks; i++) { s.Traffic.SpraycoaterGameTick(); W._OnUpdate(); }
         }
 
-        static FactoryState State(Site s) => FactoryStore.Get(s.Factory.planetId, s.Entity);
         static bool Active(Component c) => c.gameObject.activeSelf;
         static Vector2 TopLeft(RectTransform r) => r.TransformPoint(new Vector3(r.rect.xMin, r.rect.yMax));
 
@@ -106,11 +104,11 @@ namespace SprayFactory.Tests
             click.Invoke();
             p.Pick(LDB.recipes.Select(5));
             var sign = s.Factory.entitySignPool[s.Entity];
-            Assert.Equal((5, 5u, 2u, 120f), (State(s).RecipeId, sign.iconId0, sign.iconType, title.sizeDelta.x));
+            Assert.Equal((5, 5u, 2u, 120f), (s.State.RecipeId, sign.iconId0, sign.iconType, title.sizeDelta.x));
             click.Invoke();
             Show(other);
             p.Pick(LDB.recipes.Select(1));
-            Assert.Equal((5, 0), (State(s).RecipeId, State(other).RecipeId));
+            Assert.Equal((5, 0), (s.State.RecipeId, other.State.RecipeId));
             click.Invoke();
             Game.ShutSpraycoaterWindow();
             Assert.Equal((false, 120f), (p.active, title.sizeDelta.x));
@@ -124,14 +122,14 @@ namespace SprayFactory.Tests
             var box = v.servingBox;
             Assert.Equal(40, box.Put(1001, 50, 0));
             box.Put(1002, 4, 0);
-            Assert.Equal((40, 4), (State(s).Input[1001].Count, State(s).Input[1002].Count));
+            Assert.Equal((40, 4), (s.State.Input[1001].Count, s.State.Input[1002].Count));
             Assert.Same(GameMain.mainPlayer.package, v.playerInventory.storage);
             Assert.True(Active(v.playerInventoryGroup));
             Run(s, 120);
             Assert.Equal((38, 2), (box.storage.grids[0].count, box.storage.grids[1].count));
             s.Traffic.SpraycoaterGameTick();
             Assert.Equal(4, box.Put(1001, 5, 0));
-            Assert.Equal((40, 0), (State(s).Input[1001].Count, State(s).Input[1002].Count));
+            Assert.Equal((40, 0), (s.State.Input[1001].Count, s.State.Input[1002].Count));
             var slot = v.produceGroup.Find("product-slot-2");
             var count = slot.Find("product-0/count").GetComponent<Text>();
             Assert.Equal((true, "1"), (Active(slot), count.text));
@@ -147,7 +145,7 @@ namespace SprayFactory.Tests
             v.resetButton.button.onClick.Invoke();
             W._OnUpdate();
             var sign = s.Factory.entitySignPool[s.Entity];
-            Assert.Equal((0, 0u, 4u, 270f), (State(s).RecipeId, sign.iconId0, sign.signType, ((RectTransform)W.transform).sizeDelta.y));
+            Assert.Equal((0, 0u, 4u, 270f), (s.State.RecipeId, sign.iconId0, sign.signType, ((RectTransform)W.transform).sizeDelta.y));
             Assert.Equal((true, false, false), (Active(v.recipeGroup), Active(v.produceGroup), Active(v.playerInventoryGroup)));
             Game.ShutSpraycoaterWindow();
         }
@@ -163,7 +161,7 @@ namespace SprayFactory.Tests
             Assert.Equal(new[] { "额外产出", "+25.0 %", "75.0每分钟" }, Texts().Take(3));
             v.incSwitchButton.onClick.Invoke();
             Run(s, 10);
-            Assert.True(State(s).ForceAccMode);
+            Assert.True(s.State.ForceAccMode);
             Assert.Equal(new[] { "加速生产", "+100.0 %", "120.0每分钟", "生产中", "  300.0 kW  100%" }, Texts());
             Assert.Equal((10f, v.workNormalColor, v.powerNormalColor), (v.incSwitchButtonThumb.rectTransform.anchoredPosition.x, v.stateText.color, v.powerText.color));
             Assert.Equal(10f / 30f, v.productProgress0.fillAmount);
