@@ -104,7 +104,7 @@ public sealed class ProtoSet<T> where T : Proto
 
 public static class LDB
 {
-    public const int CoaterModel = 120;
+    const int CoaterModel = 120;
     public static ProtoSet<ItemProto> items;
     public static ProtoSet<RecipeProto> recipes;
     public static ProtoSet<ModelProto> models;
