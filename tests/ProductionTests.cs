@@ -53,7 +53,7 @@ namespace SprayFactory.Tests
             var path = site.Traffic.GetCargoPath(belt.segPathId);
             Host.Feed(site, 1201);
             Run(site, 1);
-            Assert.Empty(site.State.Input.Where(x => x.Value.Count > 0));
+            Assert.DoesNotContain(site.State.Input, x => x.Value.Count > 0);
             Assert.Equal(1201, path.TryPickItem(belt.segIndex, 1, 0, out _, out _));
             Host.Feed(site, 1101, 5, 10);
             site.Traffic.SpraycoaterGameTick();
