@@ -93,7 +93,8 @@ namespace SprayFactory.Tests
             Assert.Equal(before[0], after[0]);
             Assert.All(after.Skip(1), pc => Assert.DoesNotContain(pc, before));
             for (int i = 1; i < 3; i++)
-                Assert.Equal((sites[i].Entity, 5000L, 167L, 167L), (pool[after[i]].entityId, pool[after[i]].workEnergyPerTick, pool[after[i]].idleEnergyPerTick, pool[after[i]].requiredEnergy));
+                Assert.Equal((sites[i].Entity, 5000L, 167L, 167L, after[i]), (pool[after[i]].entityId, pool[after[i]].workEnergyPerTick,
+                    pool[after[i]].idleEnergyPerTick, pool[after[i]].requiredEnergy, factory.entityPool[sites[i].Entity].powerConId));
         }
 
         [Fact]
