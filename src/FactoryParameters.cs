@@ -12,12 +12,12 @@ namespace SprayFactory
                 factory.prebuildPool[-id].id == -id && factory.prebuildPool[-id].protoId == Prototypes.ItemId;
         }
 
-        internal static int[] Encode(int recipe, bool accelerate) => new[] { 1048576, 1, recipe, accelerate ? 1 : 0 };
+        internal static int[] Encode(int recipe, bool accelerate) => new[] { Prototypes.Marker, 1, recipe, accelerate ? 1 : 0 };
 
         internal static bool Decode(int[] data, out int recipe, out bool accelerate)
         {
             recipe = 0; accelerate = false;
-            if (data == null || data.Length < 4 || data[0] != 1048576 || data[1] != 1) return false;
+            if (data == null || data.Length < 4 || data[0] != Prototypes.Marker || data[1] != 1) return false;
             recipe = data[2]; accelerate = data[3] != 0; return true;
         }
 

@@ -26,11 +26,12 @@ namespace SprayFactory
                 int id = factory.entityPool[coater.entityId].powerConId;
                 if (id <= 0 || id >= system.consumerPool.Length || system.consumerPool[id].id != id ||
                     system.consumerPool[id].entityId != coater.entityId)
-                    id = factory.entityPool[coater.entityId].powerConId = system.NewConsumerComponent(coater.entityId, 5000L, 167L);
+                    id = factory.entityPool[coater.entityId].powerConId = system.NewConsumerComponent(coater.entityId,
+                        Prototypes.WorkEnergyPerTick, Prototypes.IdleEnergyPerTick);
                 coater.pcId = id;
                 ref var consumer = ref system.consumerPool[id];
-                consumer.workEnergyPerTick = 5000L;
-                consumer.idleEnergyPerTick = 167L;
+                consumer.workEnergyPerTick = Prototypes.WorkEnergyPerTick;
+                consumer.idleEnergyPerTick = Prototypes.IdleEnergyPerTick;
                 consumer.SetRequiredEnergy(false);
             }
         }

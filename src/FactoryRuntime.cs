@@ -22,7 +22,7 @@ namespace SprayFactory
 
         public static void SetPower(ref SpraycoaterComponent component, PowerConsumerComponent[] consumers)
         {
-            if (component.incCapacity != 1048576)
+            if (component.incCapacity != Prototypes.Marker)
             {
                 component.SetPCState(consumers);
                 return;
