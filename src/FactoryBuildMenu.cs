@@ -26,22 +26,22 @@ namespace SprayFactory
                 var type = bar.Instance.GetType();
                 var bbProtos = (ItemProto[,])AccessTools.Field(type, "protos").GetValue(null);
                 var bbIds = (int[,])AccessTools.Field(type, "protoIds").GetValue(null);
-                int column0 = coater.BuildIndex % 100;
-                if (column0 > 20) column0 -= 20;
-                IEnumerable<int> columns0 = new[] { column0 }.Concat(Enumerable.Range(1, 10))
+                int coaterSlot = coater.BuildIndex % 100;
+                if (coaterSlot > 20) coaterSlot -= 20;
+                IEnumerable<int> slots = new[] { coaterSlot }.Concat(Enumerable.Range(1, 10))
                     .Distinct().Where(n => n >= 1 && n <= 10);
                 foreach (int category in categories)
-                foreach (int r0 in columns0)
+                foreach (int slot in slots)
                 {
-                    int r = category * 100 + 20 + r0;
-                    if (usedIndices.Contains(r) || bbProtos[category, r0] != null || bbIds[category, r0] != 0) continue;
+                    int buildIndex = category * 100 + 20 + slot;
+                    if (usedIndices.Contains(buildIndex) || bbProtos[category, slot] != null || bbIds[category, slot] != 0) continue;
                     if ((bool)AccessTools.Method(AccessTools.TypeByName("BuildBarTool.BuildBarTool"), "SetBuildBar",
                         new[] { typeof(int), typeof(int), typeof(int), typeof(bool) })
-                        .Invoke(null, new object[] { category, r0, item.ID, true }))
+                        .Invoke(null, new object[] { category, slot, item.ID, true }))
                     {
-                        item.BuildIndex = r;
+                        item.BuildIndex = buildIndex;
                         AccessTools.Method(type, "LoadFromBuildIndex").Invoke(null, null);
-                        Plugin.Log.LogInfo($"Factory build menu: category={category} row=upper slot={r0}");
+                        Plugin.Log.LogInfo($"Factory build menu: category={category} row=upper slot={slot}");
                         return;
                     }
                 }
@@ -50,16 +50,16 @@ namespace SprayFactory
             var childButtons = UIRoot.instance?.uiGame?.buildMenu?.childButtons;
             int maxSlot = childButtons == null ? 10 : Math.Min(10, childButtons.Length - 1);
             foreach (int category in categories)
-            for (int r0 = 1; r0 <= maxSlot; r0++)
+            for (int slot = 1; slot <= maxSlot; slot++)
             {
-                int r = category * 100 + r0;
-                if (usedIndices.Contains(r)) continue;
+                int buildIndex = category * 100 + slot;
+                if (usedIndices.Contains(buildIndex)) continue;
                 // Skip slots already holding another item.
-                if (protos[category, r0] != null && protos[category, r0].ID != item.ID) continue;
-                if (childButtons != null && childButtons[r0] == null) continue;
-                item.BuildIndex = r;
-                xiaoye97.LDBTool.SetBuildBar(category, r0, item.ID);
-                Plugin.Log.LogInfo($"Factory build menu: category={category} row=lower slot={r0}");
+                if (protos[category, slot] != null && protos[category, slot].ID != item.ID) continue;
+                if (childButtons != null && childButtons[slot] == null) continue;
+                item.BuildIndex = buildIndex;
+                xiaoye97.LDBTool.SetBuildBar(category, slot, item.ID);
+                Plugin.Log.LogInfo($"Factory build menu: category={category} row=lower slot={slot}");
                 return;
             }
             throw new InvalidOperationException("No free factory build menu slot.");

@@ -131,30 +131,30 @@ namespace SprayFactory
             return instanceCount;
         }
 
-        private static void Render(Batch group, int slot, BatchRenderer batch,
+        private static void Render(Batch layer, int slot, BatchRenderer batch,
             ComputeBuffer animations, ComputeBuffer states, Camera camera)
         {
-            if (group.Ids.Count == 0) return;
-            if (group.Capacity < group.Ids.Count)
+            if (layer.Ids.Count == 0) return;
+            if (layer.Capacity < layer.Ids.Count)
             {
-                group.IdBuffer?.Release();
-                group.Capacity = Mathf.NextPowerOfTwo(group.Ids.Count);
-                group.IdBuffer = new ComputeBuffer(group.Capacity, sizeof(uint));
+                layer.IdBuffer?.Release();
+                layer.Capacity = Mathf.NextPowerOfTwo(layer.Ids.Count);
+                layer.IdBuffer = new ComputeBuffer(layer.Capacity, sizeof(uint));
             }
-            group.IdBuffer.SetData(group.Ids);
+            layer.IdBuffer.SetData(layer.Ids);
             args[0] = batch.mesh.GetIndexCount(slot);
-            args[1] = (uint)group.Ids.Count;
+            args[1] = (uint)layer.Ids.Count;
             args[2] = batch.mesh.GetIndexStart(slot);
             args[3] = batch.mesh.GetBaseVertex(slot);
             args[4] = 0;
-            group.Args.SetData(args);
-            group.Material.SetBuffer("_InstBuffer", batch.instBuffer);
-            group.Material.SetBuffer("_IdBuffer", group.IdBuffer);
-            group.Material.SetBuffer("_AnimBuffer", animations);
-            if (states != null) group.Material.SetBuffer("_StateBuffer", states);
-            batch.vertaBuffer?.SetToAnimMaterial(group.Material);
-            Graphics.DrawMeshInstancedIndirect(batch.mesh, slot, group.Material,
-                new Bounds(Vector3.zero, Vector3.one * 10000f), group.Args, 0, null,
+            layer.Args.SetData(args);
+            layer.Material.SetBuffer("_InstBuffer", batch.instBuffer);
+            layer.Material.SetBuffer("_IdBuffer", layer.IdBuffer);
+            layer.Material.SetBuffer("_AnimBuffer", animations);
+            if (states != null) layer.Material.SetBuffer("_StateBuffer", states);
+            batch.vertaBuffer?.SetToAnimMaterial(layer.Material);
+            Graphics.DrawMeshInstancedIndirect(batch.mesh, slot, layer.Material,
+                new Bounds(Vector3.zero, Vector3.one * 10000f), layer.Args, 0, null,
                 UnityEngine.Rendering.ShadowCastingMode.Off, false, 0, camera,
                 UnityEngine.Rendering.LightProbeUsage.BlendProbes);
         }

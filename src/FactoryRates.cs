@@ -9,19 +9,19 @@ namespace SprayFactory
         internal static void Calculate(FactoryState state, RecipeProto recipe, out float cycles, out float multiplier)
         {
             var proliferatorLevel = recipe.Items.Length == 0 ? 0 : Cargo.accTableMilli.Length - 1;
-            var pending = state.Pending.Count > 0 ? state.Pending : state.Input;
+            var materials = state.Pending.Count > 0 ? state.Pending : state.Input;
             foreach (var itemId in recipe.Items)
             {
-                var level = pending.TryGetValue(itemId, out var stored) && stored.Count > 0 ? stored.Inc / stored.Count : 0;
+                var level = materials.TryGetValue(itemId, out var stored) && stored.Count > 0 ? stored.Inc / stored.Count : 0;
                 proliferatorLevel = Math.Min(proliferatorLevel, level);
             }
             proliferatorLevel = Math.Max(0, Math.Min(proliferatorLevel, Cargo.accTableMilli.Length - 1));
 
-            var caseMode = recipe.productive && !state.ForceAccMode;
+            var extraProducts = recipe.productive && !state.ForceAccMode;
             var time = Math.Max(1, recipe.TimeSpend);
-            if (!caseMode) time = Math.Max(1, (int)Math.Ceiling(time / (1.0 + Cargo.accTableMilli[proliferatorLevel])));
+            if (!extraProducts) time = Math.Max(1, (int)Math.Ceiling(time / (1.0 + Cargo.accTableMilli[proliferatorLevel])));
             cycles = 3600f / time;
-            multiplier = caseMode ? 1f + (float)Cargo.incTableMilli[Math.Min(proliferatorLevel, Cargo.incTableMilli.Length - 1)] : 1f;
+            multiplier = extraProducts ? 1f + (float)Cargo.incTableMilli[Math.Min(proliferatorLevel, Cargo.incTableMilli.Length - 1)] : 1f;
         }
     }
 
@@ -38,10 +38,10 @@ namespace SprayFactory
         internal static void Add(PlanetFactory factory, GameHistoryData history, FactoryProductionStat stat)
         {
             var traffic = factory.cargoTraffic;
-            for (var entity = 1; entity < traffic.spraycoaterCursor; entity++)
+            for (var coater = 1; coater < traffic.spraycoaterCursor; coater++)
             {
-                var component = traffic.spraycoaterPool[entity];
-                if (component.id != entity || !FactoryRuntime.IsFactory(factory, component.entityId) ||
+                var component = traffic.spraycoaterPool[coater];
+                if (component.id != coater || !FactoryRuntime.IsFactory(factory, component.entityId) ||
                     !FactoryStore.TryGet(factory.planetId, component.entityId, out var state)) continue;
                 lock (state.Sync)
                 {

@@ -125,7 +125,7 @@ namespace SprayFactory
             if (Pending.Count == 0 && Duration == 0)
             {
                 if (!TryPlan(recipe, out var level, out var bonus)) return false;
-                var caseMode = recipe.productive && !ForceAccMode;
+                var extraProducts = recipe.productive && !ForceAccMode;
                 for (var i = 0; i < recipe.Items.Length; i++)
                 {
                     var source = Buffer(Input, recipe.Items[i]);
@@ -133,9 +133,9 @@ namespace SprayFactory
                     Buffer(Pending, recipe.Items[i]).Add(count, source.Take(count));
                 }
                 Duration = Math.Max(1, recipe.TimeSpend);
-                if (!caseMode) Duration = Math.Max(1, (int)Math.Ceiling(Duration / (1 + Cargo.accTableMilli[level])));
+                if (!extraProducts) Duration = Math.Max(1, (int)Math.Ceiling(Duration / (1 + Cargo.accTableMilli[level])));
                 BatchBonus = bonus;
-                BatchAccMode = !caseMode;
+                BatchAccMode = !extraProducts;
             }
             Status = "生产中";
             PowerProgress += Math.Max(0, Math.Min(1, power));

@@ -355,9 +355,9 @@ namespace SprayFactory
 				SyncInputs();
 				if (hasRecipe)
 				{
-					FactoryRates.Calculate(state, recipe, out float rateIn, out float rateOut);
-					view.speedText.text = (rateIn * recipe.ResultCounts[0] * rateOut).ToString("0.0") + Localization.Translate("每分钟");
-					view.incEffectValueText.text = "+" + ((accelerate ? Math.Max(0f, rateIn * recipe.TimeSpend / 3600f - 1f) : rateOut - 1f) * 100).ToString("0.0") + " %";
+					FactoryRates.Calculate(state, recipe, out float cycles, out float multiplier);
+					view.speedText.text = (cycles * recipe.ResultCounts[0] * multiplier).ToString("0.0") + Localization.Translate("每分钟");
+					view.incEffectValueText.text = "+" + ((accelerate ? Math.Max(0f, cycles * recipe.TimeSpend / 3600f - 1f) : multiplier - 1f) * 100).ToString("0.0") + " %";
 					view.incEffectValueText.color = view.incEffectTypeText.color;
 					float progress = state.Duration > 0 ? (float)state.Progress / state.Duration : 0f;
 					view.productProgress1.fillAmount = view.productProgress0.fillAmount = progress;

@@ -86,8 +86,8 @@ namespace SprayFactory
             if (ModelId >= LDB.models.Length + 64 || occupiedModels.Contains(ModelId))
                 ModelId = Enumerable.Range(1, LDB.models.Length + 63).Last(id => !occupiedModels.Contains(id));
 
-            var belt = LDB.items.Select(2313);
-            var model = LDB.models.Select(belt.ModelIndex);
+            var coater = LDB.items.Select(2313);
+            var model = LDB.models.Select(coater.ModelIndex);
             var source = model.prefabDesc;
             var modelProto = Copy(model);
             modelProto.ID = ModelId;
@@ -111,7 +111,7 @@ namespace SprayFactory
             LDBTool.PreAddProto(modelProto);
             ModelId = modelProto.ID;
 
-            var item = Copy(belt);
+            var item = Copy(coater);
             item.ID = ItemId;
             item.Name = "SprayFactory.Name";
             item.Description = "SprayFactory.Description";
@@ -123,7 +123,7 @@ namespace SprayFactory
             item.Upgrades = new int[0];
             item.PreTechOverride = 0;
             item.BuildIndex = 0;
-            item.GridIndex = FindGridSlot(belt.GridIndex / 1000);
+            item.GridIndex = FindGridSlot(coater.GridIndex / 1000);
             item.makes = null;
             item.handcrafts = item.recipes = null;
             item.rawMats = null;
@@ -182,7 +182,7 @@ namespace SprayFactory
             {
                 if (original == null) return null;
                 var visible = renderMaterials?[lod]?[slot];
-                // Belt water and effect materials are left out.
+                // The coater's water and effect materials are left out.
                 if (visible != null && (visible.name.IndexOf("water", StringComparison.OrdinalIgnoreCase) >= 0 ||
                     visible.name.IndexOf("effect", StringComparison.OrdinalIgnoreCase) >= 0 ||
                     visible.shader.name.IndexOf("Spraycoater Effect", StringComparison.OrdinalIgnoreCase) >= 0)) return null;
@@ -203,9 +203,9 @@ namespace SprayFactory
             LDB.items.OnAfterDeserialize(); LDB.recipes.OnAfterDeserialize(); LDB.techs.OnAfterDeserialize();
             var item = LDB.items.Select(ItemId);
             var beltRecipe = LDB.recipes.dataArray.First(r => r.Results.Contains(2001));
-            var belt = LDB.techs.dataArray.First(t => t.UnlockRecipes != null && t.UnlockRecipes.Contains(beltRecipe.ID));
-            item.PreTechOverride = belt.ID;
-            belt.UnlockRecipes = belt.UnlockRecipes.Concat(new[] { RecipeId }).Distinct().ToArray();
+            var beltTech = LDB.techs.dataArray.First(t => t.UnlockRecipes != null && t.UnlockRecipes.Contains(beltRecipe.ID));
+            item.PreTechOverride = beltTech.ID;
+            beltTech.UnlockRecipes = beltTech.UnlockRecipes.Concat(new[] { RecipeId }).Distinct().ToArray();
             for (int i = 0; i < LDB.items.dataArray.Length; i++) { LDB.items.dataArray[i].recipes = null; LDB.items.dataArray[i].rawMats = null; LDB.items.dataArray[i].Preload(i); }
             FactoryIcon.Apply();
             for (int i = 0; i < LDB.recipes.dataArray.Length; i++) LDB.recipes.dataArray[i].Preload(i);
