@@ -11,9 +11,8 @@ namespace SprayFactory
             var templates = __instance.actionBuild?.templatePreviews;
             if (templates == null || templates.Count == 0 || templates[0].item?.ID != Prototypes.ItemId) return;
             var template = templates[0];
-            bool accelerate = false;
             int recipe = template.recipeId;
-            if (FactoryParameters.Decode(template.parameters, out int decoded, out accelerate)) recipe = decoded;
+            if (FactoryParameters.Decode(template.parameters, out int decoded, out bool accelerate)) recipe = decoded;
             foreach (BuildPreview preview in __instance.buildPreviews)
                 if (preview.item?.ID == Prototypes.ItemId)
                 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Bootstrap;
 using HarmonyLib;
-using UnityEngine;
 using xiaoye97;
 
 namespace SprayFactory
@@ -58,7 +57,7 @@ namespace SprayFactory
                 if (protos[category, slot] != null && protos[category, slot].ID != item.ID) continue;
                 if (childButtons != null && childButtons[slot] == null) continue;
                 item.BuildIndex = buildIndex;
-                xiaoye97.LDBTool.SetBuildBar(category, slot, item.ID);
+                LDBTool.SetBuildBar(category, slot, item.ID);
                 Plugin.Log.LogInfo($"Factory build menu: category={category} row=lower slot={slot}");
                 return;
             }

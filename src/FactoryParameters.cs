@@ -136,8 +136,7 @@ namespace SprayFactory
         static bool Prefix(int entityId, int recipeId, int[] parameters, PlanetFactory factory)
         {
             if (!FactoryRuntime.IsFactory(factory, entityId)) return true;
-            bool accelerate = false;
-            if (FactoryParameters.Decode(parameters, out int recipe, out accelerate)) recipeId = recipe;
+            if (FactoryParameters.Decode(parameters, out int recipe, out bool accelerate)) recipeId = recipe;
             if (FactoryParameters.Allowed(factory, recipeId)) FactoryParameters.Apply(factory, entityId, recipeId, accelerate);
             return false;
         }

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using UnityEngine;
-using UnityEngine.Events;
 using UnityEngine.UI;
 
 namespace SprayFactory
@@ -72,7 +71,7 @@ namespace SprayFactory
 			rect.anchorMin = rect.anchorMax = rect.pivot;
 			rect.anchoredPosition = Vector2.zero;
 			rect.localScale = Vector3.one;
-			foreach (UnityEngine.UI.Button button in view.GetComponentsInChildren<UnityEngine.UI.Button>(true)) button.onClick = new Button.ButtonClickedEvent();
+			foreach (Button button in view.GetComponentsInChildren<Button>(true)) button.onClick = new Button.ButtonClickedEvent();
 			SetText(view.titleText, "喷涂工厂");
 			Bind(view.recipeButton.button, SelectRecipe);
 			Bind(view.resetButton.button, () => { WithState(state => state.ChangeRecipe(0)); });
@@ -81,17 +80,16 @@ namespace SprayFactory
 			Bind(view.incSwitchButton, () => { WithState(state => state.ForceAccMode = !state.ForceAccMode); });
 			view.copyButton.gameObject.SetActive(false);
 			view.pasteButton.gameObject.SetActive(false);
-			Bind(view.transform.Find("panel-bg/btn-box/close-wnd-btn").GetComponent<UnityEngine.UI.Button>(), () => UIRoot.instance.uiGame.ShutSpraycoaterWindow());
+			Bind(view.transform.Find("panel-bg/btn-box/close-wnd-btn").GetComponent<Button>(), () => UIRoot.instance.uiGame.ShutSpraycoaterWindow());
 			view.menuButton.gameObject.SetActive(false);
 			view.alarmSwitchButton.gameObject.SetActive(false);
 			view.alarmSwitchText.gameObject.SetActive(false);
 			InitializeGrid(view.playerInventory);
 			InitializeGrid(view.servingBox);
 			view.servingBox.beforeManualChange += SyncInputs;
-			UIWindowDrag drag = view.GetComponent<UIWindowDrag>();
-			drag.dragTrans = (RectTransform)owner.transform;
-			drag.refTrans = drag.dragTrans;
-			windowDrag = drag;
+			windowDrag = view.GetComponent<UIWindowDrag>();
+			windowDrag.dragTrans = (RectTransform)owner.transform;
+			windowDrag.refTrans = windowDrag.dragTrans;
 			view.gameObject.SetActive(true);
 		}
 
@@ -179,7 +177,7 @@ namespace SprayFactory
 			view.powerText.color = ratio >= 0.999f ? view.powerNormalColor : view.powerLowColor;
 		}
 
-		private static void Bind(UnityEngine.UI.Button button, Action action)
+		private static void Bind(Button button, Action action)
 		{
 			button.onClick = new Button.ButtonClickedEvent();
 			button.onClick.AddListener(() => action());

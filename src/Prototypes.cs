@@ -52,9 +52,7 @@ namespace SprayFactory
         void LateUpdate()
         {
             if (!Prototypes.Ready) return;
-            var f = GameMain.localPlanet?.factory;
-            var camera = GameCamera.main;
-            FactoryEffects.Draw(f, camera);
+            FactoryEffects.Draw(GameMain.localPlanet?.factory, GameCamera.main);
         }
         public void Export(System.IO.BinaryWriter writer) { FactoryStore.Export(writer); }
         public void Import(System.IO.BinaryReader reader) { FactoryStore.Import(reader); }
@@ -71,7 +69,7 @@ namespace SprayFactory
         public static int ItemId = 9455;
         public static int RecipeId = 9455;
         public static int ModelId = 727;
-        static readonly System.Reflection.MethodInfo Memberwise = AccessTools.Method(typeof(object), "MemberwiseClone");
+        static readonly MethodInfo Memberwise = AccessTools.Method(typeof(object), "MemberwiseClone");
         static T Copy<T>(T source) { return (T)Memberwise.Invoke(source, null); }
 
         internal static void Register()
@@ -96,7 +94,7 @@ namespace SprayFactory
             modelProto.prefabDesc = new PrefabDesc(ModelId, source.prefab, source.colliderPrefab);
             // Copy only the public fields that are not read-only.
             foreach (var f in typeof(PrefabDesc).GetFields(BindingFlags.Instance | BindingFlags.Public))
-                if (f.IsInitOnly == false) f.SetValue(modelProto.prefabDesc, f.GetValue(source));
+                if (!f.IsInitOnly) f.SetValue(modelProto.prefabDesc, f.GetValue(source));
             var p = modelProto.prefabDesc;
             p.modelIndex = ModelId;
             p.isPowerConsumer = true;
