@@ -130,8 +130,8 @@ namespace SprayFactory
                     item.inc -= (byte)inc;
                     return;
                 }
-                var taken = path.TryPickItem(index - 2, 5, item.item, out var stack, out var pickedInc);
-                if (taken > 0) FactoryState.Buffer(state.Input, taken).Add(stack, pickedInc);
+                var pickedItem = path.TryPickItem(index - 2, 5, item.item, out var stack, out var pickedInc);
+                if (pickedItem > 0) FactoryState.Buffer(state.Input, pickedItem).Add(stack, pickedInc);
             }
         }
 
